@@ -35,21 +35,22 @@ static char *copy(const char *text)
     return strdup(text ? text : "");
 }
 
-/* Replaces the job's error text with the given lines joined by "\r\n". */
+/* Replaces the job's error text with the given lines joined by "\r\n"; a line may be the old text. */
 static void set_error(job *j, const char **lines, int count)
 {
     size_t size = 1;
     for (int i = 0; i < count; i++)
         size += strlen(lines[i]) + 2;
-    free(j->error);
-    j->error = malloc(size);
-    j->error[0] = '\0';
+    char *text = malloc(size);
+    text[0] = '\0';
     for (int i = 0; i < count; i++)
     {
         if (i > 0)
-            strcat(j->error, "\r\n");
-        strcat(j->error, lines[i]);
+            strcat(text, "\r\n");
+        strcat(text, lines[i]);
     }
+    free(j->error);
+    j->error = text;
 }
 
 static char *format(const char *label, const char *value)
@@ -132,10 +133,7 @@ void checkin(void *handle, const char *feature, int keep)
     if (j->error && j->error[0])
     {
         const char *lines[] = { j->error, line };
-        char *old = j->error;
-        j->error = NULL;
         set_error(j, lines, 2);
-        free(old);
     }
     else
     {

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.Reflection.Emit;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.IO;
 using ResourceExtraction;
 using NativeInterop;
-using FlexlmNative;
 using System.Runtime.CompilerServices;
 
 /// <summary>    

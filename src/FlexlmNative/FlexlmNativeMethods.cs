@@ -1,8 +1,5 @@
 using System;
-using System.Reflection.Emit;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
 
 namespace FlexlmNative
 {

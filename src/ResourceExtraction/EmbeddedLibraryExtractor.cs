@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.IO;
 using System.Runtime.CompilerServices;

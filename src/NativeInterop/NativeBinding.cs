@@ -78,8 +78,7 @@ namespace NativeInterop
                 mr.SetImplementationFlags(method.GetMethodImplementationFlags());
             }
             // CreateType completes the type, and no further methods can be added to it afterwards.
-            Type result = tempClass.CreateType();
-            return result;
+            return tempClass.CreateType();
         }
         
         /// <summary>

@@ -32,7 +32,6 @@ namespace ResourceExtraction
                 filePath = extractedFiles[resourceName];
                 if (File.Exists(filePath))
                 {
-                    filePath = extractedFiles[resourceName];
                     return true;
                 }
                 else

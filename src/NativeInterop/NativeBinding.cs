@@ -41,11 +41,11 @@ namespace NativeInterop
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static Type CreateDynamicType(Type originalType, string baseName)
         {
-            System.Reflection.AssemblyName myasmname = new System.Reflection.AssemblyName();
-            myasmname.Name = baseName + "Assembly";
+            System.Reflection.AssemblyName assemblyName = new System.Reflection.AssemblyName();
+            assemblyName.Name = baseName + "Assembly";
 
-            System.Reflection.Emit.AssemblyBuilder mb = System.Threading.Thread.GetDomain().DefineDynamicAssembly(myasmname, AssemblyBuilderAccess.RunAndSave);
-            System.Reflection.Emit.ModuleBuilder tempModule = mb.DefineDynamicModule(baseName + "Module", baseName + ".dll");
+            System.Reflection.Emit.AssemblyBuilder assemblyBuilder = System.Threading.Thread.GetDomain().DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.RunAndSave);
+            System.Reflection.Emit.ModuleBuilder tempModule = assemblyBuilder.DefineDynamicModule(baseName + "Module", baseName + ".dll");
             System.Reflection.Emit.TypeBuilder tempClass = tempModule.DefineType(baseName + "Type", TypeAttributes.NotPublic);
 
             System.Reflection.MethodInfo[] methods = originalType.GetMethods(BindingFlags.Static | BindingFlags.Public);
@@ -62,7 +62,7 @@ namespace NativeInterop
                 }
                 // Attributes and calling convention are copied so the new methods stay public and
                 // static, which Delegate.CreateDelegate needs to bind them without a target.
-                System.Reflection.Emit.MethodBuilder mr = tempClass.DefinePInvokeMethod(
+                System.Reflection.Emit.MethodBuilder methodBuilder = tempClass.DefinePInvokeMethod(
                     method.Name, libraryPath, method.Attributes,
                     method.CallingConvention,
                     method.ReturnType, types,
@@ -71,11 +71,11 @@ namespace NativeInterop
                 for (int k = 0; k < parameters.GetLength(0); k++)
                 {
                     // Parameter positions start at 1, because position 0 is the return value.
-                    mr.DefineParameter(k + 1, attributes[k], parameters[k].Name);
+                    methodBuilder.DefineParameter(k + 1, attributes[k], parameters[k].Name);
                 }
                 // Copying the implementation flags keeps the stub's marshalling behaviour, such as
                 // PreserveSig, on the generated method.
-                mr.SetImplementationFlags(method.GetMethodImplementationFlags());
+                methodBuilder.SetImplementationFlags(method.GetMethodImplementationFlags());
             }
             // CreateType completes the type, and no further methods can be added to it afterwards.
             return tempClass.CreateType();

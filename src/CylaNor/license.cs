@@ -155,7 +155,7 @@ namespace CylaNor
         /// <summary>    
         /// Check in an license, it will throw an exception in case of error.
         /// </summary>
-        /// <param name="feature">Name of the feature to check out.</param>
+        /// <param name="feature">Name of the feature to check in.</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CheckIn(string feature)
         {
